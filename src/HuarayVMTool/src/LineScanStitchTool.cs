@@ -369,9 +369,9 @@ namespace HuarayVMTool
         {
             switch (mode)
             {
-                case "Software": return TriggerMode.Software;
-                case "Hardware": return TriggerMode.Hardware;
-                default: return TriggerMode.Continuous;
+                case "Software": return HuarayVMCore.Camera.TriggerMode.Software;
+                case "Hardware": return HuarayVMCore.Camera.TriggerMode.Hardware;
+                default: return HuarayVMCore.Camera.TriggerMode.Continuous;
             }
         }
 
