@@ -1,6 +1,7 @@
 // 替身：华睿相机 SDK 与一台模拟线阵相机（设备在此无法连接）。
 // 采集线程按 ExposureTime(μs) 逐帧输出 Width x Height 的 Mono8 图像，帧号 n 从 0 递增；
 // 场景匀速经过线阵：帧 n 第 y 行第 x 列像素 = (OffsetX + x + n * Height + y) & 0xFF。
+// 触发源 Line0 由模拟编码器连续触发；触发源 Software 时每帧等待 TriggerSoftware()。
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -29,6 +30,7 @@ namespace Huaray.CameraSdk
         private bool _open;
         private volatile bool _grabbing;
         private Thread _grabThread;
+        private readonly AutoResetEvent _trigger = new AutoResetEvent(false);
 
         public string ModelName => "HR-LineScan-4K (Simulated)";
 
@@ -47,6 +49,8 @@ namespace Huaray.CameraSdk
             _features["OffsetX"] = 0L;
             _features["OffsetY"] = 0L;
             _features["ExposureTime"] = 10000.0;
+            _features["TriggerMode"] = "Off";
+            _features["TriggerSource"] = "Line0";
             return true;
         }
 
@@ -80,12 +84,15 @@ namespace Huaray.CameraSdk
         {
             long width = (long)_features["Width"], height = (long)_features["Height"], offsetX = (long)_features["OffsetX"];
             var exposure = TimeSpan.FromTicks((long)((double)_features["ExposureTime"] * 10));
+            bool softwareTrigger = (string)_features["TriggerMode"] == "On" && (string)_features["TriggerSource"] == "Software";
+            _trigger.Reset();
             _grabbing = true;
             _grabThread = new Thread(() =>
             {
                 var buffer = new byte[width * height];
                 for (long n = 0; _grabbing; n++)
                 {
+                    if (softwareTrigger) _trigger.WaitOne();
                     Thread.Sleep(exposure);
                     for (long y = 0; y < height; y++)
                         for (long x = 0; x < width; x++)
@@ -96,9 +103,16 @@ namespace Huaray.CameraSdk
             _grabThread.Start();
         }
 
+        /// <summary>软触发一帧（采集中多次触发合并为一次）</summary>
+        public void TriggerSoftware()
+        {
+            _trigger.Set();
+        }
+
         public void StopGrabbing()
         {
             _grabbing = false;
+            _trigger.Set();
             _grabThread?.Join();
             _grabThread = null;
         }

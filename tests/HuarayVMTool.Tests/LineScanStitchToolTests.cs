@@ -61,6 +61,13 @@ namespace HuarayVMTool.Tests
                 Assert.Equal("On", SimulatedLineScanCamera.Devices[0].GetFeature("TriggerMode"));
                 Assert.Equal("Line0", SimulatedLineScanCamera.Devices[0].GetFeature("TriggerSource"));
             }
+            using (var tool = SmallTool())
+            {
+                tool.TriggerMode = "Software";
+                Assert.True(tool.Run());
+                Assert.Equal(3, tool.ActualFrames);
+                Assert.Equal("Software", SimulatedLineScanCamera.Devices[0].GetFeature("TriggerSource"));
+            }
             using (var tool = new LineScanStitchTool { RoiWidth = 8, OffsetX = 4090 })
             {
                 Assert.False(tool.Run());

@@ -10,10 +10,11 @@ namespace HuarayVMCore.Camera
         Hardware,
     }
 
-    /// <summary>硬件触发源</summary>
+    /// <summary>触发源</summary>
     public enum TriggerSource
     {
         Line0,
+        Software,
     }
 
     /// <summary>相机参数（Width/Height 为 0 表示合像后的全尺寸）</summary>

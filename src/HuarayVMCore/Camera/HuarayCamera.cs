@@ -51,7 +51,7 @@ namespace HuarayVMCore.Camera
             SetFeature("Gain", (double)config.Gain);
             SetFeature("TriggerMode", config.TriggerMode == TriggerMode.Continuous ? "Off" : "On");
             if (config.TriggerMode != TriggerMode.Continuous)
-                SetFeature("TriggerSource", config.TriggerMode == TriggerMode.Software ? "Software" : config.TriggerSource.ToString());
+                SetFeature("TriggerSource", config.TriggerSource.ToString());
         }
 
         private void SetFeature(string name, object value)
@@ -70,6 +70,12 @@ namespace HuarayVMCore.Camera
                 Height = height,
                 ImageData = (byte[])buffer.Clone(),
             }));
+        }
+
+        /// <summary>软触发一帧</summary>
+        public void ExecuteSoftwareTrigger()
+        {
+            _device.TriggerSoftware();
         }
 
         /// <summary>停止采集</summary>

@@ -195,7 +195,7 @@ namespace HuarayVMTool
                     ExposureTime = ExposureTime,
                     Gain = Gain,
                     TriggerMode = ParseTriggerMode(TriggerMode),
-                    TriggerSource = TriggerSource.Line0,
+                    TriggerSource = TriggerMode == "Software" ? TriggerSource.Software : TriggerSource.Line0,
                     Width = RoiWidth,
                     Height = RoiHeight,
                     OffsetX = OffsetX,
@@ -256,6 +256,7 @@ namespace HuarayVMTool
                         LogHelper.LogError($"采图超时，已收到 {frames.Count}/{totalFrames} 帧");
                         break;
                     }
+                    if (TriggerMode == "Software") _camera.ExecuteSoftwareTrigger();
                     System.Threading.Thread.Sleep(5);
                 }
             }
@@ -345,7 +346,8 @@ namespace HuarayVMTool
                         new System.Drawing.Rectangle(0, 0, width, height),
                         System.Drawing.Imaging.ImageLockMode.WriteOnly,
                         System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
-                    System.Runtime.InteropServices.Marshal.Copy(data, 0, bmpData.Scan0, data.Length);
+                    for (int y = 0; y < height; y++) // 按行复制，跳过行尾的四字节对齐填充
+                        System.Runtime.InteropServices.Marshal.Copy(data, y * width, bmpData.Scan0 + y * bmpData.Stride, width);
                     bmp.UnlockBits(bmpData);
 
                     bmp.Save(path, System.Drawing.Imaging.ImageFormat.Tiff);
